@@ -400,7 +400,7 @@ namespace MultiDeskWinForms
             // The stream is kept open because Image.FromStream needs it for the image's whole
             // lifetime. The image is disposed in Dispose. Without the resource the form paints
             // BackColor instead.
-            System.IO.Stream embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream("MultiDeskWinForms.splash.png");
+            Stream embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream("MultiDeskWinForms.splash.png");
             if (embedded != null)
                 return Image.FromStream(embedded);
             return null;

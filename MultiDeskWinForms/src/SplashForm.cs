@@ -16,7 +16,7 @@ namespace MultiDeskWinForms
     {
         private readonly Timer fadeInTimer;
         private readonly Timer closeTimer;
-        private readonly System.Windows.Forms.Timer loadingTimer;
+        private readonly Timer loadingTimer;
         private readonly BackgroundWorker extractionWorker;
         private readonly Image splashImage;
         private DateTime splashStartedAt;
@@ -46,7 +46,7 @@ namespace MultiDeskWinForms
             closeTimer.Interval = 2200;
             closeTimer.Tick += CloseTimerTick;
 
-            loadingTimer = new System.Windows.Forms.Timer();
+            loadingTimer = new Timer();
             loadingTimer.Interval = 24;
             loadingTimer.Tick += LoadingTimerTick;
 
