@@ -7,6 +7,8 @@ namespace MultiDeskWinForms
 {
     internal static class AppPaths
     {
+        private const int BlockSize = 4096;
+
         /// <summary>
         /// ApplicationData\MultiDesk, the folder the uninstaller removes when data are not kept.
         /// </summary>
@@ -49,9 +51,9 @@ namespace MultiDeskWinForms
             progress(0);
             using (FileStream file = File.Create(PayloadPath))
             {
-                for (int offset = 0; offset < payload.Length; offset += 4096)
+                for (int offset = 0; offset < payload.Length; offset += BlockSize)
                 {
-                    int count = Math.Min(4096, payload.Length - offset);
+                    int count = Math.Min(BlockSize, payload.Length - offset);
                     file.Write(payload, offset, count);
                     progress((int)((offset + count) * 100L / payload.Length));
                 }
